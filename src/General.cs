@@ -11,7 +11,7 @@ using System.Text;
 
 namespace DaltaLix.lib
 {
-    static class General
+    public static class General
     {
         private static List<Product> products;
         private static List<Customer> customers;
@@ -20,6 +20,7 @@ namespace DaltaLix.lib
         public static string Token;
         public static string CompanyId;
         public static string FiscalYearId;
+        public static string ApiUrl = System.Configuration.ConfigurationManager.AppSettings["ApiUrl"] ?? "https://accounts.example/Account/";
         /// <summary>
         /// Sends credentials without a bearer token; on success stores the token and rebuilds
         /// Companies from the response.
@@ -197,7 +198,7 @@ namespace DaltaLix.lib
         }
         private static string HttpAPIRequest(string url, bool requiredToken = true)
         {
-            url = "https://accounts.example/Account/" + url;
+            url = ApiUrl + url;
             try
             {
                 using (var HttpApiClient = new HttpClient())
@@ -228,7 +229,7 @@ namespace DaltaLix.lib
         }
         private static string HttpAPIPost(string url, string json, bool requiredToken = true)
         {
-            url = "https://accounts.example/Account/" + url;
+            url = ApiUrl + url;
             try
             {
                 using (var HttpApiClient = new HttpClient())
@@ -252,7 +253,7 @@ namespace DaltaLix.lib
         }
         private static string HttpAPIDownloadFile(string url, string localFilePath, bool requiredToken = true)
         {
-            url = "https://accounts.example/Account/" + url;
+            url = ApiUrl + url;
 
             try
             {

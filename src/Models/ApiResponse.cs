@@ -1,0 +1,7 @@
+namespace DaltaLix.Models
+{
+    public class ApiResponse<T>
+    {
+        public T data { get; set; }
+    }
+}

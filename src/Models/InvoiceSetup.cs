@@ -1,0 +1,7 @@
+namespace DaltaLix.Models
+{
+    public class InvoiceSetup
+    {
+        public string Prefix { get; set; }
+    }
+}

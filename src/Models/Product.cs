@@ -1,0 +1,8 @@
+namespace DaltaLix.Models
+{
+    public class Product
+    {
+        public int Id { get; set; }
+        public string Name { get; set; }
+    }
+}
