@@ -13,10 +13,13 @@ namespace DaltaLix.Example
     {
         static int Main(string[] args)
         {
-            General.Login(args[0], args[1]);
-            if (String.IsNullOrEmpty(General.Token))
+            try
             {
-                Console.WriteLine("Sign-in failed.");
+                General.Login(args[0], args[1]);
+            }
+            catch (Exception ex)
+            {
+                Console.WriteLine("Sign-in failed: " + ex.Message);
                 return 1;
             }
             foreach (var company in General.Companies)

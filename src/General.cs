@@ -31,9 +31,8 @@ namespace DaltaLix.lib
             {
                 var data = JsonConvert.SerializeObject(new { UserName, Password });
 
-                // A failed request returns "", so result and Token depend on how that empty text
-                // deserializes; any exception here is swallowed and Companies may be left cleared
-                // or partly filled.
+                // A failed request throws before Token is set; any exception here is passed on to
+                // the caller, and Companies may be left cleared or partly filled.
                 var response = HttpAPIPost("APIAuth/Login", data, false);
                 dynamic result = JsonConvert.DeserializeObject<dynamic>(response);
                 Token = result.token;
@@ -70,7 +69,7 @@ namespace DaltaLix.lib
             }
             catch (Exception ex)
             {
-
+                throw;
             }
         }
         public static InvoiceSetup InvoiceSetup
@@ -221,10 +220,9 @@ namespace DaltaLix.lib
             }
             catch (Exception ex)
             {
-                // Every network, HTTP-status or timeout failure collapses to an empty string, so
-                // callers cannot tell failure apart from an empty body; the cached properties then
-                // deserialize "" before reading data.
-                return "";
+                // Every network, HTTP-status or timeout failure is passed on to the caller with its
+                // cause, rather than read as an empty body.
+                throw;
             }
         }
         private static string HttpAPIPost(string url, string json, bool requiredToken = true)
@@ -248,7 +246,7 @@ namespace DaltaLix.lib
             }
             catch (Exception ex)
             {
-                return "";
+                throw;
             }
         }
         private static string HttpAPIDownloadFile(string url, string localFilePath, bool requiredToken = true)

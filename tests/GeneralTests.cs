@@ -5,6 +5,7 @@ using System.Diagnostics;
 using System.IO;
 using System.Linq;
 using System.Net;
+using System.Net.Http;
 using System.Net.Sockets;
 using System.Threading;
 using Xunit;
@@ -72,12 +73,12 @@ namespace DaltaLix.Tests
         }
 
         [Fact]
-        public void Login_WithWrongPassword_LeavesTokenAndCompanies()
+        public void Login_WithWrongPassword_ThrowsAndLeavesTokenAndCompanies()
         {
             string token = General.Token;
             var companies = General.Companies.ToList();
 
-            General.Login("demo", "wrong");
+            Assert.Throws<HttpRequestException>(() => General.Login("demo", "wrong"));
 
             Assert.Equal(token, General.Token);
             Assert.Equal(companies, General.Companies);
@@ -89,6 +90,9 @@ namespace DaltaLix.Tests
             General.CompanyId = General.Companies[1].Id.ToString();
 
             Assert.Equal(new[] { "Ram Gurung", "Lakeside Cafe" }, General.Customers.Select(c => c.Name));
+            General.CompanyId = "999";
+            General.Customers = null;
+            Assert.Throws<HttpRequestException>(() => General.Customers);
         }
 
         [Fact]
@@ -108,6 +112,7 @@ namespace DaltaLix.Tests
             Assert.DoesNotContain(General.Customers, c => c.Name == "Bishnu Thapa");
             General.Customers = null;
             Assert.Contains(General.Customers, c => c.Name == "Bishnu Thapa");
+            Assert.Throws<HttpRequestException>(() => General.CustomerUpdate(new Customer { Id = 999, Name = "Nobody" }));
         }
 
         [Fact]
