@@ -208,8 +208,8 @@ namespace DaltaLix.lib
                     if (requiredToken) HttpApiClient.DefaultRequestHeaders.Authorization = new AuthenticationHeaderValue("Bearer", Token);
                     // Company and fiscal-year headers are added only when set, so calls made
                     // before a selection go out without them.
-                    if (!String.IsNullOrEmpty(CompanyId)) HttpApiClient.DefaultRequestHeaders.Add("X-Company-Id", CompanyId.ToString());
-                    if (!String.IsNullOrEmpty(FiscalYearId)) HttpApiClient.DefaultRequestHeaders.Add("X-FiscalYear-Id", FiscalYearId.ToString());
+                    if (!String.IsNullOrEmpty(CompanyId)) HttpApiClient.DefaultRequestHeaders.Add("X-Company-Id", CompanyId);
+                    if (!String.IsNullOrEmpty(FiscalYearId)) HttpApiClient.DefaultRequestHeaders.Add("X-FiscalYear-Id", FiscalYearId);
 
                     // Blocking on .Result waits on the calling thread, so a call from the UI
                     // thread freezes the form for up to the 30-second timeout.
@@ -236,8 +236,8 @@ namespace DaltaLix.lib
                     HttpApiClient.Timeout = TimeSpan.FromSeconds(30);
                     var content = new StringContent(json, Encoding.UTF8, "application/json");
                     if (requiredToken) HttpApiClient.DefaultRequestHeaders.Authorization = new AuthenticationHeaderValue("Bearer", Token);
-                    if (!String.IsNullOrEmpty(CompanyId)) HttpApiClient.DefaultRequestHeaders.Add("X-Company-Id", CompanyId.ToString());
-                    if (!String.IsNullOrEmpty(FiscalYearId)) HttpApiClient.DefaultRequestHeaders.Add("X-FiscalYear-Id", FiscalYearId.ToString());
+                    if (!String.IsNullOrEmpty(CompanyId)) HttpApiClient.DefaultRequestHeaders.Add("X-Company-Id", CompanyId);
+                    if (!String.IsNullOrEmpty(FiscalYearId)) HttpApiClient.DefaultRequestHeaders.Add("X-FiscalYear-Id", FiscalYearId);
 
                     var response = HttpApiClient.PostAsync(url, content).Result;
                     response.EnsureSuccessStatusCode();
