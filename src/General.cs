@@ -329,8 +329,7 @@ namespace DaltaLix.lib
                         Convert.FromBase64String(value),
                         null,
                         DataProtectionScope.CurrentUser);
-            var clearString = Encoding.UTF8.GetString(unprotectedBytes);
-            return clearString;
+            return Encoding.UTF8.GetString(unprotectedBytes);
         }
     }
 }
